@@ -189,7 +189,7 @@ public sealed class UpdateService(
             // from earlier installs.
             progress?.Report(new Contracts.UpdateProgress
             {
-                Operation = UpdateOperation.Applying,
+                Operation = UpdateOperation.ApplyingPatches,
                 StatusMessage = "Unblocking files..."
             });
 
@@ -251,17 +251,16 @@ public sealed class UpdateService(
     /// </summary>
     private UpdateProgress MapToUpdateProgress(SyncProgress syncProgress)
     {
-        // Verification and retries are shown as Downloading and obsolete-file deletion as
-        // Applying; any operation added later falls back to CheckingForUpdates.
+        // Verification is shown as DownloadingFiles and obsolete-file deletion as ApplyingPatches;
+        // any operation added later falls back to CheckingForUpdates.
         var operation = syncProgress.Operation switch
         {
             SyncOperation.Initializing => UpdateOperation.CheckingForUpdates,
-            SyncOperation.ReadingManifest => UpdateOperation.CheckingForUpdates,
-            SyncOperation.ComparingFiles => UpdateOperation.CheckingForUpdates,
-            SyncOperation.DownloadingFiles => UpdateOperation.Downloading,
-            SyncOperation.VerifyingFiles => UpdateOperation.Downloading,
-            SyncOperation.DeletingObsoleteFiles => UpdateOperation.Applying,
-            SyncOperation.RetryingFailedFiles => UpdateOperation.Downloading,
+            SyncOperation.ScanningLocal => UpdateOperation.CheckingForUpdates,
+            SyncOperation.ComparingManifests => UpdateOperation.CheckingForUpdates,
+            SyncOperation.TransferringFiles => UpdateOperation.DownloadingFiles,
+            SyncOperation.VerifyingFiles => UpdateOperation.DownloadingFiles,
+            SyncOperation.DeletingObsoleteFiles => UpdateOperation.ApplyingPatches,
             SyncOperation.Completed => UpdateOperation.Completed,
             SyncOperation.Failed => UpdateOperation.Failed,
             _ => UpdateOperation.CheckingForUpdates

@@ -53,7 +53,7 @@ public class SyncOrchestrator
                 "Starting sync: {Version} (channel: {Channel}), {FileCount} files, {TotalSize} bytes",
                 sourceManifest.Version, channel, sourceManifest.Files.Count, sourceManifest.TotalSize);
 
-            ReportProgress(progress, SyncOperation.Connecting, "Initializing sync operation...");
+            ReportProgress(progress, SyncOperation.Initializing, "Initializing sync operation...");
 
             // Step 2: Determine files to sync
             var (filesToSync, filesToDelete) = await DetermineFilesToSyncAsync(
@@ -206,7 +206,7 @@ public class SyncOrchestrator
         _logger.LogInformation("Using remote manifest: {Version}, {FileCount} files", 
             remoteManifest.Version, remoteManifest.Files.Count);
 
-        ReportProgress(progress, SyncOperation.Comparing, "Comparing with remote manifest...");
+        ReportProgress(progress, SyncOperation.ComparingManifests, "Comparing with remote manifest...");
 
         // Build dictionary from remote manifest for fast lookup
         var remoteFiles = remoteManifest.Files.ToDictionary(f => f.Path, f => f.Sha256);
@@ -278,7 +278,7 @@ public class SyncOrchestrator
         CancellationToken cancellationToken)
     {
         _logger.LogInformation("Deleting {Count} obsolete files", filesToDelete.Count);
-        ReportProgress(progress, SyncOperation.Deleting, $"Deleting {filesToDelete.Count} obsolete files...");
+        ReportProgress(progress, SyncOperation.DeletingObsoleteFiles, $"Deleting {filesToDelete.Count} obsolete files...");
 
         var deletedCount = 0;
 
@@ -339,7 +339,7 @@ public class SyncOrchestrator
         var activeTransfers = new ConcurrentDictionary<string, FileTransferProgress>();
         var failures = new ConcurrentBag<FileTransferFailure>();
 
-        ReportProgress(progress, SyncOperation.Transferring,
+        ReportProgress(progress, SyncOperation.TransferringFiles,
             $"Transferring {totalFiles} files...",
             filesProcessed: 0,
             totalFiles: totalFiles,
@@ -393,7 +393,7 @@ public class SyncOrchestrator
                                 ? (totalBytes - combinedBytes) / currentThroughput
                                 : 0;
 
-                            ReportProgress(progress, SyncOperation.Transferring,
+                            ReportProgress(progress, SyncOperation.TransferringFiles,
                                 $"Transferred {processedFiles}/{totalFiles} files",
                                 filesProcessed: processedFiles,
                                 totalFiles: totalFiles,
@@ -465,7 +465,7 @@ public class SyncOrchestrator
                                 ? (totalBytes - processedBytes) / currentThroughput
                                 : 0;
 
-                            ReportProgress(progress, SyncOperation.Transferring,
+                            ReportProgress(progress, SyncOperation.TransferringFiles,
                                 $"Transferred {processedFiles}/{totalFiles} files",
                                 filesProcessed: processedFiles,
                                 totalFiles: totalFiles,
@@ -607,7 +607,7 @@ public class SyncOrchestrator
         CancellationToken cancellationToken)
     {
         _logger.LogInformation("Verifying {Count} files", files.Count);
-        ReportProgress(progress, SyncOperation.Verifying, "Verifying files...");
+        ReportProgress(progress, SyncOperation.VerifyingFiles, "Verifying files...");
 
         var failures = new List<FileTransferFailure>();
         var verified = 0;
@@ -624,7 +624,7 @@ public class SyncOrchestrator
                 continue;
             }
 
-            ReportProgress(progress, SyncOperation.Verifying,
+            ReportProgress(progress, SyncOperation.VerifyingFiles,
                 $"Verifying {file.Path}...",
                 filesProcessed: verified,
                 totalFiles: files.Count);

@@ -10,7 +10,7 @@ public class StatusTypeToColorConverter : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        // Null or a non-status value gets the dark background, the same as NoMessage, so an unset
+        // Null or a non-status value gets the dark background, the same as Info, so an unset
         // status shows no colour band.
         if (value is not StatusType statusType)
             return new SolidColorBrush(Color.FromRgb(45, 45, 48)); // Dark background
@@ -19,7 +19,7 @@ public class StatusTypeToColorConverter : IValueConverter
         // status and notification levels look alike.
         return statusType switch
         {
-            StatusType.NoMessage => new SolidColorBrush(Color.FromRgb(45, 45, 48)),
+            StatusType.Info => new SolidColorBrush(Color.FromRgb(45, 45, 48)),
             StatusType.Warning => new SolidColorBrush(Color.FromRgb(255, 193, 7)),        // Amber/Orange
             StatusType.Error => new SolidColorBrush(Color.FromRgb(244, 67, 54)),          // Red
             StatusType.Success => new SolidColorBrush(Color.FromRgb(76, 175, 80)),        // Green

@@ -10,13 +10,13 @@ public class StatusTypeToForegroundConverter : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        // The fallback is white, while NoMessage itself uses light grey on the dark background.
+        // The fallback is white, while Info itself uses light grey on the dark background.
         if (value is not StatusType statusType)
             return new SolidColorBrush(Colors.White);
 
         return statusType switch
         {
-            StatusType.NoMessage => new SolidColorBrush(Colors.LightGray),
+            StatusType.Info => new SolidColorBrush(Colors.LightGray),
             StatusType.Warning => new SolidColorBrush(Color.FromRgb(33, 33, 33)),         // Black on amber
             StatusType.Error => new SolidColorBrush(Colors.White),                        // White on red
             StatusType.Success => new SolidColorBrush(Colors.White),                      // White on green

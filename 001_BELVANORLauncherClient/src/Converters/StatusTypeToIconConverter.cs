@@ -9,7 +9,7 @@ public class StatusTypeToIconConverter : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        // Null and unlisted values get the info icon, the same as NoMessage, so the icon slot is
+        // Null and unlisted values get the info icon, the same as Info, so the icon slot is
         // never blank.
         if (value is not StatusType statusType)
             return "ℹ️";
@@ -17,7 +17,7 @@ public class StatusTypeToIconConverter : IValueConverter
         // Return Unicode emoji icons
         return statusType switch
         {
-            StatusType.NoMessage => "ℹ️",
+            StatusType.Info => "ℹ️",
             StatusType.Warning => "⚠️",      // Warning sign
             StatusType.Error => "❌",        // X mark
             StatusType.Success => "✅",      // Check mark

@@ -237,7 +237,7 @@ public partial class DiscordAuthTabViewModel : ViewModelBase, IDisposable
             _logger.LogInformation("Discord authentication successful: {Username}", DiscordUsername);
 
             _appState.UpdateDiscordState(true, DiscordUsername, AccessibleChannels);
-            _appState.PushNotification(new AppNotification(NotificationPriority.Normal, $"Authenticated as {DiscordUsername}", "Discord", null));
+            _appState.PushNotification(new AppNotification(NotificationPriority.Success, $"Authenticated as {DiscordUsername}", "Discord", null));
         }
         catch (Exception ex)
         {
@@ -272,7 +272,7 @@ public partial class DiscordAuthTabViewModel : ViewModelBase, IDisposable
             _logger.LogInformation("Discord sign out successful");
 
             _appState.UpdateDiscordState(false, null, AccessibleChannels);
-            _appState.PushNotification(new AppNotification(NotificationPriority.Low, "Signed out from Discord", "Discord", null));
+            _appState.PushNotification(new AppNotification(NotificationPriority.Info, "Signed out from Discord", "Discord", null));
         }
         catch (Exception ex)
         {

@@ -71,7 +71,7 @@ public partial class LaunchTabViewModel : ViewModelBase
                 _logger.LogWarning("Launcher is not running with administrator privileges - symlink creation will fail");
                 
                 _appState.PushNotification(new AppNotification(
-                    NotificationPriority.High,
+                    NotificationPriority.Warning,
                     "Administrator rights required - Please restart the launcher as administrator to download and manage mods",
                     "Launch"
                 ));
@@ -155,7 +155,7 @@ public partial class LaunchTabViewModel : ViewModelBase
             {
                 SetStatusError("Failed to launch game - check game path");
                 _appState.PushNotification(new AppNotification(
-                    NotificationPriority.Critical,
+                    NotificationPriority.Error,
                     "Failed to launch game - check game path",
                     "Launch"));
             }
@@ -165,7 +165,7 @@ public partial class LaunchTabViewModel : ViewModelBase
             _logger.LogError(ex, "Failed to launch game");
             SetStatusError($"Launch failed: {ex.Message}");
             _appState.PushNotification(new AppNotification(
-                NotificationPriority.Critical,
+                NotificationPriority.Error,
                 $"Launch failed: {ex.Message}",
                 "Launch"));
         }
@@ -214,7 +214,7 @@ public partial class LaunchTabViewModel : ViewModelBase
 
                 // Show a notification before auto-applying
                 _appState.PushNotification(new AppNotification(
-                    NotificationPriority.Normal,
+                    NotificationPriority.Info,
                     $"Launcher update available: {currentVersion} -> {newVersion} - Updating now...",
                     "Launch"));
 
@@ -241,7 +241,7 @@ public partial class LaunchTabViewModel : ViewModelBase
             _logger.LogError(ex, "Failed to check for launcher updates");
             SetStatusError($"Launcher update check failed: {ex.Message}");
             _appState.PushNotification(new AppNotification(
-                NotificationPriority.High,
+                NotificationPriority.Warning,
                 $"Launcher update check failed: {ex.Message}",
                 "Launch"));
 

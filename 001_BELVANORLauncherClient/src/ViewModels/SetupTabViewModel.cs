@@ -114,7 +114,7 @@ public partial class SetupTabViewModel : ViewModelBase
         // reset IsBusy.
         using var operation = _appState.BeginOperation(
             description: "Detecting game installation",
-            category: "Setup");
+            sourceTab: "Setup");
 
         try
         {
@@ -137,7 +137,7 @@ public partial class SetupTabViewModel : ViewModelBase
 
                 // Notify user
                 _appState.PushNotification(new AppNotification(
-                    NotificationPriority.Normal, "Game path detected: " + detectedPath, "Setup", null, null));
+                    NotificationPriority.Success, "Game path detected: " + detectedPath, "Setup", null, null));
             }
             else
             {
@@ -146,7 +146,7 @@ public partial class SetupTabViewModel : ViewModelBase
 
                 // Notify user
                 _appState.PushNotification(new AppNotification(
-                    NotificationPriority.High, "Could not auto-detect game - please select manually", "Setup", null, null));
+                    NotificationPriority.Warning, "Could not auto-detect game - please select manually", "Setup", null, null));
             }
         }
         catch (Exception ex)
@@ -154,10 +154,10 @@ public partial class SetupTabViewModel : ViewModelBase
             _logger.LogError(ex, "Error detecting game path");
             SetStatusError("Error detecting game path");
 
-            // Critical priority is used only when an exception escapes detection. A plain miss is
-            // reported with High priority.
+            // Error priority is used only when an exception escapes detection. A plain miss is
+            // reported with Warning priority.
             _appState.PushNotification(new AppNotification(
-                NotificationPriority.Critical, $"Error detecting game path: {ex.Message}", "Setup", null, null));
+                NotificationPriority.Error, $"Error detecting game path: {ex.Message}", "Setup", null, null));
         }
         finally
         {
@@ -173,7 +173,7 @@ public partial class SetupTabViewModel : ViewModelBase
     {
         using var operation = _appState.BeginOperation(
             description: "Browsing for game installation",
-            category: "Setup");
+            sourceTab: "Setup");
 
         try
         {
@@ -199,7 +199,7 @@ public partial class SetupTabViewModel : ViewModelBase
 
                     // Notify user
                     _appState.PushNotification(new AppNotification(
-                        NotificationPriority.Normal, "Game path set: " + selectedPath, "Setup", null, null));
+                        NotificationPriority.Success, "Game path set: " + selectedPath, "Setup", null, null));
                 }
                 else
                 {
@@ -208,7 +208,7 @@ public partial class SetupTabViewModel : ViewModelBase
 
                     // Notify user
                     _appState.PushNotification(new AppNotification(
-                        NotificationPriority.Critical, "Selected folder is not a valid Bannerlord installation. Please ensure the folder contains bin/Win64_Shipping_Client/Bannerlord.exe", "Setup", null, null));
+                        NotificationPriority.Error, "Selected folder is not a valid Bannerlord installation. Please ensure the folder contains bin/Win64_Shipping_Client/Bannerlord.exe", "Setup", null, null));
                 }
             }
             else
@@ -222,7 +222,7 @@ public partial class SetupTabViewModel : ViewModelBase
             SetStatusError("Error browsing for game path");
 
             _appState.PushNotification(new AppNotification(
-                NotificationPriority.Critical, $"Error browsing for game path: {ex.Message}", "Setup", null, null));
+                NotificationPriority.Error, $"Error browsing for game path: {ex.Message}", "Setup", null, null));
         }
         finally
         {

@@ -5,13 +5,13 @@ namespace BELVANOR.Launcher.Client.ViewModels;
 
 /// <summary>
 /// Shared by view models so one status bar can bind to the same two properties; starts as "Ready"
-/// with no message level.
+/// at the Info level.
 /// </summary>
-public abstract class ViewModelBase : ObservableObject
+public abstract partial class ViewModelBase : ObservableObject
 {
     [ObservableProperty]
     private string _statusMessage = "Ready";
     
     [ObservableProperty]
-    private StatusType _statusType = StatusType.NoMessage;
+    private StatusType _statusType = StatusType.Info;
 }

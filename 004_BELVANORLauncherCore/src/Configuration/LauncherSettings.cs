@@ -24,9 +24,9 @@ public sealed class LauncherSettings
     public string UpdateServerUrl { get; set; } = "https://updates.launcher.example";
 
     /// <summary>
-    /// Currently selected update channel. Default: MainlineLive
+    /// Currently selected update channel. Default: Public
     /// </summary>
-    public UpdateChannel Channel { get; set; } = UpdateChannel.MainlineLive;
+    public UpdateChannel Channel { get; set; } = UpdateChannel.Public;
 
     /// <summary>
     /// Channel storage directory path where updates are downloaded and extracted.
@@ -39,9 +39,9 @@ public sealed class LauncherSettings
 
     /// <summary>
     /// Currently active channel.
-    /// Default: MainlineLive
+    /// Default: Public
     /// </summary>
-    public UpdateChannel ActiveChannel { get; set; } = UpdateChannel.MainlineLive;
+    public UpdateChannel ActiveChannel { get; set; } = UpdateChannel.Public;
 
     /// <summary>
     /// Discord OAuth2 access token for API authentication.

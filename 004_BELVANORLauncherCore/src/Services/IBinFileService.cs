@@ -9,7 +9,7 @@ public interface IBinFileService
     /// <summary>
     /// Copies .bin files from a mod release package to the game directory.
     /// </summary>
-    /// <param name="channelPath">Path to channel storage (e.g., C:\Channels\MainlineLive\latest)</param>
+    /// <param name="channelPath">Path to channel storage (e.g., C:\Channels\Public\latest)</param>
     /// <param name="gamePath">Path to the game installation</param>
     /// <param name="cancellationToken">Cancellation token</param>
     /// <returns>True if .bin files were found and copied successfully</returns>

@@ -56,10 +56,10 @@ public class ApplicationStateService : IApplicationStateService
     private bool _isDiscordAuthenticated;
     private string? _discordUsername;
     /// <summary>
-    /// Starts as a single MainlineLive entry, so AvailableChannels is never null before the first
+    /// Starts as a single Public entry, so AvailableChannels is never null before the first
     /// UpdateDiscordState call.
     /// </summary>
-    private UpdateChannel[] _availableChannels = new[] { UpdateChannel.MainlineLive }; // Default to mainline-live
+    private UpdateChannel[] _availableChannels = new[] { UpdateChannel.Public }; // Default to public
 
     /// <summary>
     /// Initializes a new instance of the <see cref="ApplicationStateService"/> class.
@@ -411,7 +411,7 @@ public class ApplicationStateService : IApplicationStateService
     /// </summary>
     /// <remarks>
     /// Read-only property updated via UpdateDiscordState.
-    /// Default value is [MainlineLive] when not authenticated.
+    /// Default value is [Public] when not authenticated.
     /// Not thread-safe.
     /// </remarks>
     public UpdateChannel[] AvailableChannels => _availableChannels;

@@ -4,6 +4,36 @@ using BELVANOR.Launcher.Core.Models;
 namespace BELVANOR.Launcher.Core.State;
 
 /// <summary>
+/// A high-level notification priority for display services to adapt.
+/// Info: informational; Success: something completed; Warning: attention needed;
+/// Error: failure that may need action.
+/// </summary>
+public enum NotificationPriority
+{
+    /// <summary>
+    /// Info has underlying value 0, so it is what an unset field or default(NotificationPriority)
+    /// holds; keep the lowest-urgency level first so a missing priority never reads as a problem.
+    /// </summary>
+    Info,
+    /// <summary>
+    /// Values follow declaration order (Info 0, Success 1, Warning 2, Error 3), so inserting or
+    /// reordering members changes the number of every later member for any code that casts, stores
+    /// or compares them as integers.
+    /// </summary>
+    Success,
+    /// <summary>
+    /// Warning is ranked below Error, so a comparison such as priority &gt;= Warning picks up both
+    /// levels.
+    /// </summary>
+    Warning,
+    /// <summary>
+    /// Error is the highest value; any new, more severe level added after it keeps all existing
+    /// numbers unchanged.
+    /// </summary>
+    Error
+}
+
+/// <summary>
 /// Central application state manager for BELVANOR Launcher.
 /// Manages global status messages, active operations tracking, notification queue, and Discord state.
 /// </summary>
@@ -138,7 +168,7 @@ public interface IApplicationStateService
     /// </summary>
     /// <remarks>
     /// Read-only property updated via UpdateDiscordState.
-    /// Default value is [MainlineLive] when not authenticated.
+    /// Default value is [Public] when not authenticated.
     /// </remarks>
     UpdateChannel[] AvailableChannels { get; }
 

@@ -1,7 +1,7 @@
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using BELVANOR.Contracts.Manifest;
+using BELVANOR.Contracts;
 
 namespace BELVANOR.Contracts.Services.Sync.Abstractions;
 

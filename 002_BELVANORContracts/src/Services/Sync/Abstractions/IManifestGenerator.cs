@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using BELVANOR.Contracts.Manifest;
+using BELVANOR.Contracts;
 
 namespace BELVANOR.Contracts.Services.Sync.Abstractions;
 
