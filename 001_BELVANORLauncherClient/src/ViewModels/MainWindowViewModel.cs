@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
@@ -85,7 +86,9 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private void OnCurrentNotificationChanged(object? sender, NotificationChangedEventArgs e)
     {
-        UpdateCurrentNotification();
+        // The auto-dismiss timer raises this on a pool thread; bound properties change on the UI thread.
+        if (Dispatcher.UIThread.CheckAccess()) UpdateCurrentNotification();
+        else Dispatcher.UIThread.Post(UpdateCurrentNotification);
     }
 
     private void UpdateGlobalStatus()
