@@ -439,7 +439,9 @@ public sealed class DiscordAuthService : IDiscordAuthService, IDisposable
 
     public void Dispose()
     {
-        _httpListener?.Stop();
+        // Each sign-in attempt already closes its listener, and Stop throws on a closed one.
+        if (_httpListener?.IsListening == true)
+            _httpListener.Stop();
         _httpListener?.Close();
     }
 }
