@@ -54,7 +54,7 @@ public partial class App : Application
 
     /// <summary>
     /// Creates every service and view model of the launcher, one instance each. The update server's
-    /// address is the stored <c>updateServerUrl</c>, read when the services are first resolved.
+    /// address is the stored <c>updateServerUrl</c>, read when the launcher starts.
     /// </summary>
     public static ServiceProvider CreateServices()
     {
@@ -73,7 +73,8 @@ public partial class App : Application
 
         services.AddTransient<AuthenticationHandler>();
         services.AddHttpClient(DiscordClient);
-        services.AddHttpClient(UpdateServerClient, (sp, client) => client.BaseAddress = GetServerAddress(sp))
+        Uri? serverAddress = null;
+        services.AddHttpClient(UpdateServerClient, client => client.BaseAddress = serverAddress)
             .AddHttpMessageHandler<AuthenticationHandler>();
 
         services.AddSingleton<IDiscordAuthService>(sp => ActivatorUtilities.CreateInstance<DiscordAuthService>(sp, CreateClient(sp, DiscordClient)));
@@ -87,18 +88,14 @@ public partial class App : Application
         services.AddSingleton<LaunchTabViewModel>();
         services.AddSingleton<MainWindowViewModel>();
 
-        return services.BuildServiceProvider();
-    }
+        var provider = services.BuildServiceProvider();
 
-    /// <summary>
-    /// The stored <c>updateServerUrl</c> with a trailing slash, so relative API paths resolve under it.
-    /// </summary>
-    private static Uri GetServerAddress(IServiceProvider services)
-    {
-        var settingsService = services.GetRequiredService<ISettingsService>();
-        // Loaded off the UI thread so the settings service's awaits never wait for the blocked UI thread.
-        var settings = Task.Run(() => settingsService.LoadAsync()).GetAwaiter().GetResult();
-        return new Uri(settings.UpdateServerUrl.TrimEnd('/') + "/");
+        // The stored server address, with a trailing slash so relative API paths resolve under it. It
+        // is read before any service starts, off the UI thread, so no settings lock is held by a
+        // continuation waiting for the blocked UI thread.
+        var settings = Task.Run(() => provider.GetRequiredService<ISettingsService>().LoadAsync()).GetAwaiter().GetResult();
+        serverAddress = new Uri(settings.UpdateServerUrl.TrimEnd('/') + "/");
+        return provider;
     }
 
     private static HttpClient CreateClient(IServiceProvider services, string name) =>
