@@ -22,19 +22,11 @@ var signing = new Signing();
 var generator = new ManifestGenerator(NullLogger<ManifestGenerator>.Instance);
 app.Logger.LogInformation("Serving content from {Content}", content);
 
-// Release manifests, generated from the release folder.
-app.MapGet("/manifests/{channel}/{file}", async (string channel, string file) =>
-{
-    if (!file.EndsWith(".json"))
-        return Results.NotFound();
-    var version = file[..^".json".Length];
-    var folder = version == "latest" ? Releases.Latest(content, channel) : Releases.Folder(content, channel, version);
-    if (folder is null || !Directory.Exists(folder))
-        return Results.NotFound();
-
-    var files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(folder, f));
-    return Results.Json(await generator.GenerateAsync(folder, files, Path.GetFileName(folder), channel.ToLowerInvariant()));
-});
+// Release manifests, generated from the release folder (ManifestService; HttpSyncSource asks for
+// the latest one under /api/releases).
+app.MapGet("/manifests/{channel}/{file}", (string channel, string file) =>
+    file.EndsWith(".json") ? Manifest(channel, file[..^".json".Length]) : Task.FromResult(Results.NotFound()));
+app.MapGet("/api/releases/{channel}/manifest", (string channel) => Manifest(channel, "latest"));
 
 // Files of the latest release, unsigned, for channels open to everyone.
 app.MapGet("/api/releases/{channel}/files/{**path}", (string channel, string path) =>
@@ -104,6 +96,16 @@ app.MapGet("/api/launcher/{platform}/files/{name}", (string platform, string nam
     ContentFile(Path.Combine(content, "launcher", platform), name));
 
 app.Run();
+
+async Task<IResult> Manifest(string channel, string version)
+{
+    var folder = version == "latest" ? Releases.Latest(content, channel) : Releases.Folder(content, channel, version);
+    if (folder is null || !Directory.Exists(folder))
+        return Results.NotFound();
+
+    var files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => Path.GetRelativePath(folder, f));
+    return Results.Json(await generator.GenerateAsync(folder, files, Path.GetFileName(folder), channel.ToLowerInvariant()));
+}
 
 IResult ReleaseFile(string channel, string path)
 {

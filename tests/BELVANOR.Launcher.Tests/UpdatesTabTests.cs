@@ -14,9 +14,14 @@ namespace BELVANOR.Launcher.Tests;
 [Collection("stand-in server")]
 public class UpdatesTabTests(StandInServer server)
 {
-    private static LauncherHome Home(StandInServer server, out string game)
+    private static LauncherHome Home(StandInServer server, out string game, bool autoApply = false)
     {
-        var home = new LauncherHome(new() { ["updateServerUrl"] = server.Url, ["checkUpdatesOnStartup"] = false });
+        var home = new LauncherHome(new()
+        {
+            ["updateServerUrl"] = server.Url,
+            ["checkUpdatesOnStartup"] = autoApply,
+            ["autoApplyUpdates"] = autoApply
+        });
         game = home.CopyGame();
         var settings = Path.Combine(home.Folder.Path, "config", "BELVANOR", "launcher-settings.json");
         File.WriteAllText(settings, File.ReadAllText(settings).Replace("{", $"{{\"gamePath\":\"{game}\",", StringComparison.Ordinal));
@@ -89,5 +94,24 @@ public class UpdatesTabTests(StandInServer server)
         state.UpdateDiscordState(false, null, [UpdateChannel.Public]);
         Assert.Equal([UpdateChannel.Public], updates.AvailableChannels);
         Assert.Equal(UpdateChannel.Public, updates.SelectedChannel);
+    }
+
+    [Fact]
+    public async Task Start_WithAutoApply_ChecksAndInstallsTheSelectedChannel()
+    {
+        using var home = Home(server, out var game, autoApply: true);
+        using var services = App.CreateServices();
+        var updates = services.GetRequiredService<UpdatesTabViewModel>();
+        var settingsService = services.GetRequiredService<ISettingsService>();
+        var settings = await settingsService.LoadAsync();
+        settings.ChannelStoragePath = Path.Combine(home.Folder.Path, "channels");
+        await settingsService.SaveAsync(settings);
+
+        await updates.InitializeAsync();
+
+        Assert.Equal("1.0.0", updates.InstalledVersion);
+        Assert.Equal("1.0.0", (await settingsService.LoadAsync()).InstalledVersion);
+        Assert.True(File.Exists(Path.Combine(home.Folder.Path, "channels", "Public", "Modules", "BELVANOR", "SubModule.xml")));
+        Assert.NotNull(new DirectoryInfo(Path.Combine(game, "Modules", "BELVANOR")).LinkTarget);
     }
 }
