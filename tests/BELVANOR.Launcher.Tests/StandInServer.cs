@@ -18,14 +18,7 @@ public sealed class StandInServer : IDisposable
 
     public StandInServer()
     {
-        Content = Path.Combine(_folder.Path, "content");
-        var source = Path.Combine(Repository.Root, "stubs", "UpdateServer", "content");
-        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var copy = Path.Combine(Content, Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-        }
+        Content = Repository.CopyFolder(Path.Combine(Repository.Root, "stubs", "UpdateServer", "content"), Path.Combine(_folder.Path, "content"));
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -38,7 +38,7 @@ public sealed class LauncherHome : IDisposable
     public TempFolder Folder { get; } = new();
     public string Home => System.IO.Path.Combine(Folder.Path, "home");
 
-    /// <param name="settings">camelCase settings values; updateServerUrl defaults to a closed local port.</param>
+    /// <param name="settings">camelCase settings values.</param>
     public LauncherHome(Dictionary<string, object?>? settings = null)
     {
         var config = System.IO.Path.Combine(Folder.Path, "config");
@@ -46,26 +46,19 @@ public sealed class LauncherHome : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         Environment.SetEnvironmentVariable("HOME", Home);
 
-        settings ??= [];
+        WriteSettings(settings ?? []);
+    }
+
+    /// <summary>Writes the settings file; updateServerUrl defaults to a closed local port.</summary>
+    public void WriteSettings(Dictionary<string, object?> settings)
+    {
         settings.TryAdd("updateServerUrl", "http://127.0.0.1:9");
         Folder.Write(System.IO.Path.Combine("config", "BELVANOR", "launcher-settings.json"), System.Text.Json.JsonSerializer.Serialize(settings));
     }
 
     /// <summary>Copies the stand-in game folder (stubs/game) here and returns its path.</summary>
-    public string CopyGame()
-    {
-        var source = System.IO.Path.Combine(Repository.Root, "stubs", "game");
-        var target = System.IO.Path.Combine(Folder.Path, "game");
-        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var copy = System.IO.Path.Combine(target, System.IO.Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(copy)!);
-            File.Copy(file, copy);
-            File.SetUnixFileMode(copy, File.GetUnixFileMode(file));
-        }
-
-        return target;
-    }
+    public string CopyGame() =>
+        Repository.CopyFolder(System.IO.Path.Combine(Repository.Root, "stubs", "game"), System.IO.Path.Combine(Folder.Path, "game"));
 
     public void Dispose()
     {
@@ -86,6 +79,20 @@ public static class Repository
         while (!File.Exists(System.IO.Path.Combine(folder.FullName, "BELVANOR.sln")))
             folder = folder.Parent ?? throw new InvalidOperationException("BELVANOR.sln not found");
         return folder.FullName;
+    }
+
+    /// <summary>Copies a folder's files, keeping their Unix modes, and returns the target.</summary>
+    public static string CopyFolder(string source, string target)
+    {
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var copy = System.IO.Path.Combine(target, System.IO.Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+            File.SetUnixFileMode(copy, File.GetUnixFileMode(file));
+        }
+
+        return target;
     }
 
     /// <summary>Waits until a condition holds, checking every 100 ms, up to the timeout.</summary>

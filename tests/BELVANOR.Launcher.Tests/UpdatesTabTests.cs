@@ -16,15 +16,16 @@ public class UpdatesTabTests(StandInServer server)
 {
     private static LauncherHome Home(StandInServer server, out string game, bool autoApply = false)
     {
-        var home = new LauncherHome(new()
+        var home = new LauncherHome();
+        game = home.CopyGame();
+        home.WriteSettings(new()
         {
             ["updateServerUrl"] = server.Url,
+            ["gamePath"] = game,
+            ["channelStoragePath"] = Path.Combine(home.Folder.Path, "channels"),
             ["checkUpdatesOnStartup"] = autoApply,
             ["autoApplyUpdates"] = autoApply
         });
-        game = home.CopyGame();
-        var settings = Path.Combine(home.Folder.Path, "config", "BELVANOR", "launcher-settings.json");
-        File.WriteAllText(settings, File.ReadAllText(settings).Replace("{", $"{{\"gamePath\":\"{game}\",", StringComparison.Ordinal));
         return home;
     }
 
@@ -35,7 +36,7 @@ public class UpdatesTabTests(StandInServer server)
         using var services = App.CreateServices();
         var updates = services.GetRequiredService<UpdatesTabViewModel>();
         await updates.InitializeAsync();
-        var storage = Path.Combine(home.Folder.Path, "channels");
+        var storage = Path.Combine(home.Folder.Path, "picked");
         updates.ChannelStorageFolderPickerRequested += (_, _) => updates.CompleteChannelStorageFolderPicker(storage);
         await updates.BrowseChannelStorageCommand.ExecuteAsync(null);
 
@@ -66,7 +67,6 @@ public class UpdatesTabTests(StandInServer server)
         using var services = App.CreateServices();
         var updates = services.GetRequiredService<UpdatesTabViewModel>();
         await updates.InitializeAsync();
-        updates.ChannelStoragePath = Path.Combine(home.Folder.Path, "channels");
         updates.SelectedChannel = UpdateChannel.Dev;
 
         await updates.CheckForUpdatesCommand.ExecuteAsync(null);
@@ -102,15 +102,11 @@ public class UpdatesTabTests(StandInServer server)
         using var home = Home(server, out var game, autoApply: true);
         using var services = App.CreateServices();
         var updates = services.GetRequiredService<UpdatesTabViewModel>();
-        var settingsService = services.GetRequiredService<ISettingsService>();
-        var settings = await settingsService.LoadAsync();
-        settings.ChannelStoragePath = Path.Combine(home.Folder.Path, "channels");
-        await settingsService.SaveAsync(settings);
 
         await updates.InitializeAsync();
 
         Assert.Equal("1.0.0", updates.InstalledVersion);
-        Assert.Equal("1.0.0", (await settingsService.LoadAsync()).InstalledVersion);
+        Assert.Equal("1.0.0", (await services.GetRequiredService<ISettingsService>().LoadAsync()).InstalledVersion);
         Assert.True(File.Exists(Path.Combine(home.Folder.Path, "channels", "Public", "Modules", "BELVANOR", "SubModule.xml")));
         Assert.NotNull(new DirectoryInfo(Path.Combine(game, "Modules", "BELVANOR")).LinkTarget);
     }

@@ -64,7 +64,7 @@ public sealed class ThrottledStream : Stream
     /// <summary>
     /// Reads at most one second's worth of bytes at a time, so a large buffer does not arrive in one burst.
     /// </summary>
-    private int LimitCount(int count) => (int)Math.Min(count, Math.Max(1, _maxBytesPerSecond));
+    private int LimitCount(int count) => (int)Math.Min(count, _maxBytesPerSecond);
 
     /// <summary>
     /// Adds the bytes just read and returns how long to wait so the total stays within the cap.
