@@ -18,6 +18,11 @@ public class ContractsAndCoreTests
         Assert.False(ChannelPermissions.CanAccessChannel(UpdateChannel.Dev, [22]));
         Assert.Equal([UpdateChannel.Testing, UpdateChannel.Public], ChannelPermissions.GetAccessibleChannels([22]));
         Assert.Equal([UpdateChannel.Public], ChannelPermissions.GetAccessibleChannels([]));
+
+        // A role left at zero in the configuration keeps its channel locked.
+        ChannelPermissions.Initialize(devRoleId: 0, testingRoleId: 22, patreonRoleId: 33);
+        Assert.Equal([UpdateChannel.Public], ChannelPermissions.GetAccessibleChannels([]));
+        Assert.False(ChannelPermissions.CanAccessChannel(UpdateChannel.Dev, [0]));
     }
 
     [Fact]

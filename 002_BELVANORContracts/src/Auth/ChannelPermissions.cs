@@ -14,14 +14,15 @@ public static class ChannelPermissions
 
     /// <summary>
     /// Channel to required role mapping.
-    /// Key: Channel name, Value: Required role IDs (empty array = public access)
+    /// Key: Channel name, Value: Required role IDs (empty array = public access). Until Initialize
+    /// sets a role, Dev, Testing and Patreon require role 0, which no user matches.
     /// </summary>
     private static Dictionary<UpdateChannel, ulong[]> _requiredRoles = new()
     {
         [UpdateChannel.Public] = [],
-        [UpdateChannel.Dev] = [],
-        [UpdateChannel.Testing] = [],
-        [UpdateChannel.Patreon] = []
+        [UpdateChannel.Dev] = [0],
+        [UpdateChannel.Testing] = [0],
+        [UpdateChannel.Patreon] = [0]
     };
 
     /// <summary>
@@ -33,11 +34,10 @@ public static class ChannelPermissions
     /// <param name="patreonRoleId">Discord role ID required for Patreon channel access</param>
     public static void Initialize(ulong devRoleId, ulong testingRoleId, ulong patreonRoleId)
     {
-        // A role ID of 0 stores an empty array, which opens the channel to everyone; it does not
-        // lock it.
-        _requiredRoles[UpdateChannel.Dev] = devRoleId != 0 ? [devRoleId] : [];
-        _requiredRoles[UpdateChannel.Testing] = testingRoleId != 0 ? [testingRoleId] : [];
-        _requiredRoles[UpdateChannel.Patreon] = patreonRoleId != 0 ? [patreonRoleId] : [];
+        // A role ID of 0 is stored as it is, and no user matches it, so the channel stays locked.
+        _requiredRoles[UpdateChannel.Dev] = [devRoleId];
+        _requiredRoles[UpdateChannel.Testing] = [testingRoleId];
+        _requiredRoles[UpdateChannel.Patreon] = [patreonRoleId];
     }
 
     /// <summary>
@@ -57,8 +57,7 @@ public static class ChannelPermissions
         if (!RequiredRoles.TryGetValue(channel, out var requiredRoleIds))
             return false;
 
-        // Until Initialize sets a nonzero role ID, Dev, Testing and Patreon count as public and
-        // every user passes.
+        // Only Public has no required role; Dev, Testing and Patreon always require one.
         if (requiredRoleIds.Length == 0)
             return true; // Public channel
 
@@ -73,7 +72,7 @@ public static class ChannelPermissions
     public static UpdateChannel[] GetAccessibleChannels(ulong[] userRoleIds)
     {
         // Output follows enum declaration order, e.g. roles for Testing only give [Testing,
-        // Public], plus any still-unconfigured channels.
+        // Public]; still-unconfigured channels are left out.
         return Enum.GetValues<UpdateChannel>()
             .Where(channel => CanAccessChannel(channel, userRoleIds))
             .ToArray();
