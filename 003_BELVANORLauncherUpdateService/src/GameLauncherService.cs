@@ -108,7 +108,7 @@ public sealed class GameLauncherService : IGameLauncherService
                 Arguments = arguments,
             };
 
-            var process = Process.Start(startInfo);
+            using var process = Process.Start(startInfo);
             if (process == null)
             {
                 _logger.LogError("Failed to start game process");
@@ -120,8 +120,8 @@ public sealed class GameLauncherService : IGameLauncherService
                 process.Id
             );
 
-            // Give the game a moment to start
-            await Task.Delay(1000, cancellationToken);
+            // Give the game a moment to start; a cancelled wait still reports the running game
+            await Task.Delay(1000, cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
             return true;
         }

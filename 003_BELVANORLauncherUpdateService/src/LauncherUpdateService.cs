@@ -190,7 +190,7 @@ public class LauncherUpdateService : ILauncherUpdateService
                 var bootstrapUrl = $"{_httpClient.BaseAddress}api/launcher/{platform}/files/{bootstrapExeName}";
                 _logger.LogInformation("Downloading bootstrap from: {BootstrapUrl}", bootstrapUrl);
                 
-                var response = await _httpClient.GetAsync(bootstrapUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                using var response = await _httpClient.GetAsync(bootstrapUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 
                 if (!response.IsSuccessStatusCode)
                 {

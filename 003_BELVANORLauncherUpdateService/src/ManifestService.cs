@@ -48,7 +48,7 @@ public sealed class ManifestService : IManifestService
             _logger.LogInformation("Fetched latest manifest for {Channel}: version {Version}", channel, manifest?.Version);
             return manifest;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.LogError(ex, "Failed to fetch latest manifest for {Channel}", channel);
             return null;
@@ -68,7 +68,7 @@ public sealed class ManifestService : IManifestService
             _logger.LogInformation("Fetched manifest for {Channel} version {Version}", channel, version);
             return manifest;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             _logger.LogError(ex, "Failed to fetch manifest for {Channel} version {Version}", channel, version);
             return null;

@@ -87,12 +87,12 @@ public sealed class SettingsService : ISettingsService, IDisposable
 
             return CloneSettings(_cachedSettings);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
+            // Defaults stand in for this call only; they are not cached, so the next load reads
+            // the file again. A cancelled load throws.
             _logger.LogError(ex, "Failed to load settings from {Path}, returning defaults", _settingsFilePath);
-            _cachedSettings = new LauncherSettings();
-            _cacheExpiry = DateTime.UtcNow.Add(_cacheDuration);
-            return CloneSettings(_cachedSettings);
+            return new LauncherSettings();
         }
         finally
         {

@@ -153,14 +153,21 @@ public sealed class SymlinkService : ISymlinkService
             try
             {
                 // On Windows the only reliable check is to try it: a throwaway link is created in
-                // the temp folder and both entries are deleted afterwards.
+                // the temp folder and both entries are deleted afterwards, the target also when the
+                // link cannot be made.
                 var testLink = Path.Combine(Path.GetTempPath(), $"symlink_test_{Guid.NewGuid()}");
                 var testTarget = Path.Combine(Path.GetTempPath(), $"symlink_target_{Guid.NewGuid()}");
                 Directory.CreateDirectory(testTarget);
 
-                Directory.CreateSymbolicLink(testLink, testTarget);
-                Directory.Delete(testLink);
-                Directory.Delete(testTarget);
+                try
+                {
+                    Directory.CreateSymbolicLink(testLink, testTarget);
+                    Directory.Delete(testLink);
+                }
+                finally
+                {
+                    Directory.Delete(testTarget);
+                }
 
                 return true;
             }

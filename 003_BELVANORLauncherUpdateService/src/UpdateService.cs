@@ -64,8 +64,8 @@ public sealed class UpdateService(
                 _logger.LogInformation("Version is newer ({NewVersion} > {CurrentVersion}), verifying file hashes...",
                     latestManifest.Version, currentVersion);
 
-                // If the scan throws, HasFileChangesAsync returns true, so a failed comparison
-                // offers the update rather than hiding it.
+                // If the scan fails, HasFileChangesAsync returns true, so a failed comparison
+                // offers the update rather than hiding it; a cancelled scan throws.
                 var hasChanges = await HasFileChangesAsync(latestManifest, localInstallPath, cancellationToken);
 
                 if (!hasChanges)
@@ -221,11 +221,7 @@ public sealed class UpdateService(
     {
         _logger.LogInformation("Verifying installation at {InstallPath}", installPath);
 
-        // The cast only succeeds if the injected logger also implements
-        // ILogger<FileVerificationService>; otherwise verification messages are discarded through
-        // the null logger.
-        var verificationLogger = (_logger as ILogger<FileVerificationService>)
-            ?? Microsoft.Extensions.Logging.Abstractions.NullLogger<FileVerificationService>.Instance;
+        var verificationLogger = _loggerFactory.CreateLogger<FileVerificationService>();
         var verificationService = new FileVerificationService(verificationLogger);
 
         // Stops at the first mismatch, so the warning names only one file; an empty manifest
@@ -423,7 +419,7 @@ public sealed class UpdateService(
             // necessary.
             return comparison.FilesToSync.Count > 0;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger.LogWarning(ex, "Error during hash comparison, assuming update is needed");
             return true;

@@ -53,6 +53,12 @@ public class ContractsAndCoreTests
             Assert.Equal(Path.Combine(config.Path, "BELVANOR", "launcher-settings.json"), reader.SettingsFilePath);
             Assert.Equal(("/games/bannerlord", UpdateChannel.Dev), (loaded.GamePath, loaded.Channel));
             Assert.Contains("\"gamePath\"", File.ReadAllText(reader.SettingsFilePath));
+
+            // A file that is locked for one load gives defaults for that load only.
+            using var later = new SettingsService(NullLogger<SettingsService>.Instance);
+            using (new FileStream(later.SettingsFilePath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                Assert.Null((await later.LoadAsync()).GamePath);
+            Assert.Equal("/games/bannerlord", (await later.LoadAsync()).GamePath);
         }
         finally
         {
