@@ -1,3 +1,4 @@
+using System.Net;
 using BELVANOR.Contracts;
 using BELVANOR.Contracts.Services;
 using BELVANOR.Launcher.Client;
@@ -58,6 +59,25 @@ public class StandInServerTests(StandInServer server)
         Assert.Contains("State mismatch", error.Message);
         Assert.False(auth.IsAuthenticated);
         Assert.Null((await services.GetRequiredService<ISettingsService>().LoadAsync()).DiscordAccessToken);
+    }
+
+    [Fact]
+    public async Task DiscordSignIn_CancelledWhileWaitingForTheBrowser_StopsAndReleasesThePort()
+    {
+        using var home = Home(DevUser);
+        // A browser that opens nothing, so no callback ever comes.
+        var browser = home.Folder.Write(Path.Combine("browser", "xdg-open"), "#!/bin/sh\nexit 0\n");
+        File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(browser) + ":" + Environment.GetEnvironmentVariable("PATH"));
+        using var services = App.CreateServices();
+        var auth = services.GetRequiredService<IDiscordAuthService>();
+
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => auth.AuthenticateAsync(cancel.Token).WaitAsync(TimeSpan.FromSeconds(10)));
+
+        using var listener = new HttpListener { Prefixes = { "http://localhost:5555/callback/" } };
+        listener.Start();
+        Assert.False(auth.IsAuthenticated);
     }
 
     [Fact]

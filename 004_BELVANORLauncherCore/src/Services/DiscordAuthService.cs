@@ -255,15 +255,15 @@ public sealed class DiscordAuthService : IDiscordAuthService, IDisposable
         // Throws if port 5555 is already in use, before the browser opens.
         _httpListener.Start();
 
-        // Open browser
-        OpenBrowser(authUrl);
-
         // Wait for callback
         try
         {
-            // Takes the first request that arrives and ignores the cancellation token, so a cancel
-            // does not stop this wait.
-            var context = await _httpListener.GetContextAsync();
+            // Open browser; if it cannot be opened, the listener is still closed in finally.
+            OpenBrowser(authUrl);
+
+            // Takes the first request that arrives; a cancel ends the wait, and finally releases
+            // the port.
+            var context = await _httpListener.GetContextAsync().WaitAsync(cancellationToken);
             var query = context.Request.Url?.Query;
 
             // A request with no query string counts as a failed sign-in, and the listener is still

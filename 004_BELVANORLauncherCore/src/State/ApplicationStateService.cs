@@ -117,7 +117,8 @@ public class ApplicationStateService : IApplicationStateService
         _logger.LogDebug("Global status changed: {Message} ({Type})", message, type);
 
         // Raised on the caller's thread, which may be a timer or worker thread when this is
-        // reached through operation completion.
+        // reached through operation completion. Operations raise it while holding the
+        // operations lock, so handlers must not read ActiveOperations.
         GlobalStatusChanged?.Invoke(this, new GlobalStatusChangedEventArgs(message, type));
     }
 
@@ -196,6 +197,14 @@ public class ApplicationStateService : IApplicationStateService
 
             _logger.LogInformation("Operation started: {Description} (Source: {SourceTab}, ID: {OperationId})",
                 description, sourceTab, context.Id);
+
+            // Update global status to operation description
+            if (_activeOperations.Count == 1)
+            {
+                // Count is read under the lock, so of two operations starting together exactly
+                // the first sees a count of 1.
+                SetGlobalStatus(description, StatusType.Info);
+            }
         }
         finally
         {
@@ -205,14 +214,6 @@ public class ApplicationStateService : IApplicationStateService
         // Raised after the lock is released, so handlers may read ActiveOperations without
         // deadlocking.
         ActiveOperationsChanged?.Invoke(this, EventArgs.Empty);
-
-        // Update global status to operation description
-        if (_activeOperations.Count == 1)
-        {
-            // Count is read outside the lock; if two operations start together, both, one or
-            // neither may see a count of 1.
-            SetGlobalStatus(description, StatusType.Info);
-        }
 
         return context;
     }
@@ -234,6 +235,20 @@ public class ApplicationStateService : IApplicationStateService
             var duration = DateTime.UtcNow - context.StartedAt;
             _logger.LogInformation("Operation completed: {Description} (Duration: {Duration:F1}s, ID: {OperationId})",
                 context.Description, duration.TotalSeconds, context.Id);
+
+            // Restore "Ready" status when all operations complete; the list is read under the
+            // lock, so no other operation begins or ends in between.
+            if (_activeOperations.Count == 0)
+            {
+                // When operations remain, the status falls back to the oldest remaining one (index
+                // 0), not the one started most recently.
+                ClearGlobalStatus();
+            }
+            else if (_activeOperations.Count > 0)
+            {
+                // Update global status to most recent operation
+                SetGlobalStatus(_activeOperations[0].Description, StatusType.Info);
+            }
         }
         finally
         {
@@ -242,19 +257,6 @@ public class ApplicationStateService : IApplicationStateService
 
         // Raised outside the lock for the same reason as in BeginOperation.
         ActiveOperationsChanged?.Invoke(this, EventArgs.Empty);
-
-        // Restore "Ready" status when all operations complete
-        if (_activeOperations.Count == 0)
-        {
-            // When operations remain, the status falls back to the oldest remaining one (index 0),
-            // not the one started most recently.
-            ClearGlobalStatus();
-        }
-        else if (_activeOperations.Count > 0)
-        {
-            // Update global status to most recent operation
-            SetGlobalStatus(_activeOperations[0].Description, StatusType.Info);
-        }
     }
 
     #endregion
