@@ -385,8 +385,9 @@ public partial class SetupTabViewModel : ViewModelBase
         else
         {
             // An empty or whitespace path clears ModulesPath and starts no validation. Any
-            // validation already pending keeps its own token and can still finish.
+            // validation still pending is cancelled, so it cannot save the cleared path.
             ModulesPath = string.Empty;
+            _validationCts?.Cancel();
         }
     }
 }
