@@ -32,7 +32,9 @@ public class ManifestGenerator : IManifestGenerator
 
         var fileManifests = new List<FileManifest>();
         var processedFiles = 0;
-        var totalFiles = filesList.Count;
+        // Files missing from disk are skipped below, so the total counts only those that exist and
+        // the last processed file still reaches it.
+        var totalFiles = filesList.Count(relativePath => File.Exists(Path.Combine(basePath, relativePath)));
         var startTime = DateTime.UtcNow;
         var lastUpdateTime = DateTime.UtcNow;
         var filesLock = new object();
@@ -48,8 +50,8 @@ public class ManifestGenerator : IManifestGenerator
             {
                 var fullPath = Path.Combine(basePath, relativePath);
 
-                // A missing file is logged and skipped. It is left out of the manifest and does
-                // not count as processed.
+                // A missing file is logged and skipped. It is left out of the manifest and of the
+                // processed count.
                 if (!File.Exists(fullPath))
                 {
                     _logger.LogWarning("File not found: {Path}", relativePath);

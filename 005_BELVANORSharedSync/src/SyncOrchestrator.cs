@@ -364,8 +364,10 @@ public class SyncOrchestrator
                 {
                     // This is keyed by file path, so each report replaces the previous partial
                     // count for that file. The entry is removed once the file finishes, so its
-                    // bytes are counted through processedBytes and not twice.
-                    activeTransfers[fileTransferProgress.FilePath] = fileTransferProgress;
+                    // bytes are counted through processedBytes and not twice; a report that
+                    // arrives after that finds no entry and is not added again.
+                    if (activeTransfers.TryGetValue(fileTransferProgress.FilePath, out var previous))
+                        activeTransfers.TryUpdate(fileTransferProgress.FilePath, fileTransferProgress, previous);
 
                     // Throttled progress updates
                     lock (stateLock)
@@ -406,6 +408,8 @@ public class SyncOrchestrator
                     }
                 });
 
+                // The file's entry exists from here until it finishes; its reports only update it.
+                activeTransfers[file.Path] = new FileTransferProgress { FilePath = file.Path, BytesTransferred = 0, TotalBytes = file.Size };
                 try
                 {
                     await TransferFileWithRetryAsync(source, destination, file, options, fileProgress, ct);
