@@ -62,7 +62,7 @@ public static class ChannelPermissions
             return true; // Public channel
 
         // An empty user role list grants no restricted channel. A required ID of 0 never matches,
-        // and a null userRoleIds throws once a channel has a required role.
+        // and a null userRoleIds throws once a channel has a nonzero required role.
         return requiredRoleIds.Any(roleId => roleId != 0 && userRoleIds.Contains(roleId));
     }
 
