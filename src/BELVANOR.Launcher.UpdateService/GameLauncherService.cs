@@ -364,7 +364,7 @@ public sealed class GameLauncherService : IGameLauncherService
         return paths.Distinct();
     }
 
-    private static string? GetEpicPathFromRegistry()
+    private static string? GetEpicPathFromManifests()
     {
         if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
@@ -418,7 +418,7 @@ public sealed class GameLauncherService : IGameLauncherService
         var paths = new List<string>();
 
         // Check manifest for Epic install location (primary)
-        var epicPath = GetEpicPathFromRegistry();
+        var epicPath = GetEpicPathFromManifests();
         if (!string.IsNullOrWhiteSpace(epicPath))
         {
             paths.Add(epicPath);

@@ -50,10 +50,10 @@ public partial class MainWindow : Window
 
         try
         {
-            var topLevel = StorageProvider;
+            var storageProvider = StorageProvider;
             // No storage provider means no picker can be shown; the request is left uncompleted
             // rather than answered with null.
-            if (topLevel == null)
+            if (storageProvider == null)
                 return;
 
             var options = new FolderPickerOpenOptions
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
                 AllowMultiple = false
             };
 
-            var result = await topLevel.OpenFolderPickerAsync(options);
+            var result = await storageProvider.OpenFolderPickerAsync(options);
             // Cancelling the dialog yields an empty list, which is reported as null, the same as a
             // failure.
             if (result.Count > 0)
@@ -91,8 +91,8 @@ public partial class MainWindow : Window
 
         try
         {
-            var topLevel = StorageProvider;
-            if (topLevel == null)
+            var storageProvider = StorageProvider;
+            if (storageProvider == null)
                 return;
 
             var options = new FolderPickerOpenOptions
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
                 AllowMultiple = false
             };
 
-            var result = await topLevel.OpenFolderPickerAsync(options);
+            var result = await storageProvider.OpenFolderPickerAsync(options);
             if (result.Count > 0)
             {
                 var path = result[0].TryGetLocalPath();

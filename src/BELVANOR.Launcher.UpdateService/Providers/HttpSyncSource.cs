@@ -28,7 +28,7 @@ public class HttpSyncSource(HttpClient httpClient, ILogger<HttpSyncSource> logge
         var normalizedPath = relativePath.Replace('\\', '/');
         // The channel segment comes from the enum, while GetManifestAsync uses its string argument
         // as it is.
-        var channelUrl = _channel.ToUrlSegment();
+        var channelSegment = _channel.ToUrlSegment();
 
         // For non-public channels, get a signed URL and download directly
         if (_channel != UpdateChannel.Public)
@@ -38,7 +38,7 @@ public class HttpSyncSource(HttpClient httpClient, ILogger<HttpSyncSource> logge
             try
             {
                 // Request signed URL from backend
-                var signedUrlEndpoint = $"api/releases/{channelUrl}/download-url?filePath={Uri.EscapeDataString(normalizedPath)}";
+                var signedUrlEndpoint = $"api/releases/{channelSegment}/download-url?filePath={Uri.EscapeDataString(normalizedPath)}";
                 // The backend returns a signed URL for one file; this is one extra request before
                 // every download on a non-public channel.
                 var response = await _httpClient.PostAsync(signedUrlEndpoint, null, cancellationToken);
@@ -73,7 +73,7 @@ public class HttpSyncSource(HttpClient httpClient, ILogger<HttpSyncSource> logge
         }
 
         // Public channel: use the regular files endpoint
-        var url = $"api/releases/{channelUrl}/files/{normalizedPath}";
+        var url = $"api/releases/{channelSegment}/files/{normalizedPath}";
         _logger.LogDebug("Downloading file from {Url} (public channel)", url);
 
         try
