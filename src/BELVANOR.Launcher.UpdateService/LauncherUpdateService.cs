@@ -35,7 +35,7 @@ public class LauncherUpdateService : ILauncherUpdateService
         var assembly = Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly();
         
         // Try to get InformationalVersion first (this is what we set in csproj)
-        var informationalVersion = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+        var informationalVersion = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion;
         
         if (informationalVersion != null)

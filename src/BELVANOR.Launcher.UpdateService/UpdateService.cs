@@ -15,7 +15,7 @@ namespace BELVANOR.Launcher.UpdateService;
 /// </summary>
 public sealed class UpdateService(
     Core.Services.IManifestService manifestService,
-    Shared.Sync.SyncOrchestrator syncOrchestrator,
+    SyncOrchestrator syncOrchestrator,
     HttpClient httpClient,
     ILogger<UpdateService> logger,
     ILoggerFactory loggerFactory,
@@ -27,7 +27,7 @@ public sealed class UpdateService(
     /// destination are built per update because they depend on the channel and install path.
     /// </summary>
     private readonly Core.Services.IManifestService _manifestService = manifestService;
-    private readonly Shared.Sync.SyncOrchestrator _syncOrchestrator = syncOrchestrator;
+    private readonly SyncOrchestrator _syncOrchestrator = syncOrchestrator;
     private readonly HttpClient _httpClient = httpClient;
     private readonly ILogger<UpdateService> _logger = logger;
     private readonly ILoggerFactory _loggerFactory = loggerFactory;
@@ -168,7 +168,7 @@ public sealed class UpdateService(
             if (!result.Success)
             {
                 _logger.LogError("Update failed: {Error}", result.ErrorMessage);
-                progress?.Report(new Contracts.UpdateProgress
+                progress?.Report(new UpdateProgress
                 {
                     Operation = UpdateOperation.Failed,
                     StatusMessage = result.ErrorMessage ?? "Update failed"
@@ -187,7 +187,7 @@ public sealed class UpdateService(
             // FileSystemSyncDestination already unblocks .dll and .exe files as they are written;
             // this recursive pass covers every other file type and anything left in the folder
             // from earlier installs.
-            progress?.Report(new Contracts.UpdateProgress
+            progress?.Report(new UpdateProgress
             {
                 Operation = UpdateOperation.ApplyingPatches,
                 StatusMessage = "Unblocking files..."
@@ -205,7 +205,7 @@ public sealed class UpdateService(
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to apply update {Version}", manifest.Version);
-            progress?.Report(new Contracts.UpdateProgress
+            progress?.Report(new UpdateProgress
             {
                 Operation = UpdateOperation.Failed,
                 StatusMessage = $"Update failed: {ex.Message}"

@@ -133,7 +133,7 @@ public partial class MainWindow : Window
         base.OnClosed(e);
     }
 
-    private void OnChannelSelectionChanged(object? sender, Avalonia.Controls.SelectionChangedEventArgs e)
+    private void OnChannelSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         if (_isHandlingSelectionChange)
             return;

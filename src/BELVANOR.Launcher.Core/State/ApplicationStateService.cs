@@ -65,12 +65,12 @@ public class ApplicationStateService : IApplicationStateService
     /// Initializes a new instance of the <see cref="ApplicationStateService"/> class.
     /// </summary>
     /// <param name="logger">Logger for diagnostics.</param>
-    public ApplicationStateService(Microsoft.Extensions.Logging.ILogger<ApplicationStateService> logger)
+    public ApplicationStateService(ILogger<ApplicationStateService> logger)
     {
         _logger = logger;
         // Created with both due time and period set to Infinite, so it stays idle until
         // ShowNextNotification arms it.
-        _notificationTimer = new System.Threading.Timer(OnNotificationTimerTick, null, Timeout.Infinite, Timeout.Infinite);
+        _notificationTimer = new Timer(OnNotificationTimerTick, null, Timeout.Infinite, Timeout.Infinite);
     }
 
     #region Global Status Management

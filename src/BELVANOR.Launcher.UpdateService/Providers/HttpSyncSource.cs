@@ -121,7 +121,7 @@ public class HttpSyncSource(HttpClient httpClient, ILogger<HttpSyncSource> logge
                 response.Version, response.Files.Count);
             return response;
         }
-        catch (HttpRequestException ex) when (ex.StatusCode == System.Net.HttpStatusCode.NotFound)
+        catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
         {
             _logger.LogWarning("Manifest not found for channel {Channel}", channel);
             return null;
